@@ -97,7 +97,7 @@ internal class Release {
 }
 
 internal class Launcher : Form {
-	internal const string Origin = "https://battle-mounts.example/";
+	internal static readonly string Origin = Environment.GetEnvironmentVariable("LAUNCHER_ORIGIN") ?? "https://battle-mounts.example/";
 	static string Home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Battle Mounts");
 	/// <summary>
 	/// With redirects off, only the origin itself answers. The 8 MiB buffer limit equals the part
