@@ -154,7 +154,7 @@ internal class Launcher : Form {
 		// before choosing between installing and launching.
 		play.Click += async (s, e) => {
 			if (available == null && installed == null) await Check();
-			if (NeedsUpdate()) await Install(); else RunGame();
+			if (NeedsUpdate()) await Install(); else if (installed != null) RunGame();
 		};
 		Shown += async (s, e) => await Check();
 	}
@@ -164,7 +164,7 @@ internal class Launcher : Form {
 		// Scales a 1920×913-pixel region of the artwork into the 820×390 banner above the status
 		// area.
 		e.Graphics.DrawImage(art, new Rectangle(0, 0, 820, 390), 0, 0, 1920, 913, GraphicsUnit.Pixel);
-		e.Graphics.FillRectangle(new SolidBrush(mint), 0, 389, 820, 3);
+		using (var brush = new SolidBrush(mint)) e.Graphics.FillRectangle(brush, 0, 389, 820, 3);
 	}
 	bool NeedsUpdate() {
 		// An update is needed only for a strictly higher version: 0.27.0 remote against 0.26.3
