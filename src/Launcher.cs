@@ -193,7 +193,7 @@ internal class Launcher : Form {
 		available = null;
 		state.Text = "Checking for updates…";
 		try {
-			await Task.Run(new Action(FindLocal));
+			await Task.Run(FindLocal);
 			// The tick-count query makes every request URL distinct, which keeps caches from
 			// serving an old description. A network, signature or validation failure all leave
 			// available null.
